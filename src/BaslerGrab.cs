@@ -56,6 +56,7 @@ namespace BaslerGrab
                 // while the camera opens.
                 camera.CameraOpened += Configuration.AcquireSingleFrame;
                 camera.Open();
+                serialno = camserialno;
 
                 // The stream grabber keeps only one buffer.
                 camera.Parameters[PLCameraInstance.MaxNumBuffer].SetValue(1); 
