@@ -112,14 +112,14 @@ namespace BaslerGrab
         {
             try
             {
-                // With TimeoutHandling.Return a timeout does not throw. A grab that fails reports
-                // GrabSucceeded as false and gives null.
+                // With TimeoutHandling.Return a timeout does not throw but gives no grab result. A
+                // grab that times out or reports GrabSucceeded as false gives null.
                 grabResult = camera.StreamGrabber.GrabOne(timeout_ms, TimeoutHandling.Return);
                 // The grab result is disposed at the end of this block, so its pixel data is
                 // converted into imgBuf before returning.
                 using (grabResult)
                 {
-                    if (grabResult.GrabSucceeded)
+                    if (grabResult != null && grabResult.GrabSucceeded)
                     {
                         byte[] input = (grabResult as IImage).PixelData as byte[];
 

@@ -55,7 +55,7 @@ namespace Basler.Pylon
         /// <summary>
         /// Exposes for the current exposure time and returns the next frame: pixel (x, y) has
         /// R = 255*x/(width-1), G = 255*y/(height-1) and B = 25*frame % 256. An exposure longer
-        /// than the timeout gives a failed result after the timeout.
+        /// than the timeout gives null after the timeout.
         /// </summary>
         public IGrabResult GrabOne(int timeoutMs, TimeoutHandling timeoutHandling)
         {
@@ -67,7 +67,7 @@ namespace Basler.Pylon
             if (exposureUs > timeoutMs * 1000.0)
             {
                 Thread.Sleep(timeoutMs);
-                return new GrabResult { GrabSucceeded = false };
+                return null;
             }
             Thread.Sleep(TimeSpan.FromTicks((long)(exposureUs * 10)));
 
