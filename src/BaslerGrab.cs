@@ -51,6 +51,8 @@ namespace BaslerGrab
                 string camserialno = this.GetSerialNumber(cam_order);
                 if (camserialno == "")
                     return false;
+                // A camera opened before is closed first, so the same device can be opened again.
+                this.Terminate();
                 camera = new Camera(camserialno);
                 // The handler is attached before Open so the single-frame configuration is applied
                 // while the camera opens.
@@ -94,6 +96,7 @@ namespace BaslerGrab
                 if (!camera.CanWaitForFrameTriggerReady)
                 {
                     System.Windows.Forms.MessageBox.Show("CanWaitForFrameTriggerReady = false");
+                    this.Terminate();
                     return false;
                 }
                 return true;
@@ -404,6 +407,9 @@ namespace BaslerGrab
             {
                 components.Dispose();
             }
+            // A camera left open when the form goes away is closed.
+            if (disposing)
+                this.Terminate();
             base.Dispose(disposing);
         }
 

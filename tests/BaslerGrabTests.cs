@@ -56,6 +56,7 @@ namespace BaslerGrab.Tests
             Assert.Equal(new Size(1280, 1024), grab.imgsz);
             Camera camera = (Camera)typeof(BaslerGrab).GetField("camera", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(grab);
             Assert.Equal(1, camera.Parameters[PLCameraInstance.MaxNumBuffer].GetValue());
+            Assert.True(grab.OpenCamera(0));
             Assert.Empty(messages);
 
             Assert.False(grab.OpenCamera(2));

@@ -51,6 +51,9 @@ namespace Basler.Pylon
 
     public class Camera
     {
+        // Like a real device, a camera is opened by one Camera at a time.
+        static readonly HashSet<string> openSerialNumbers = new HashSet<string>();
+        readonly string serialNumber;
         readonly Version sfnc;
         readonly Dictionary<string, object> parameters = new Dictionary<string, object>();
         internal bool IsOpen;
@@ -63,6 +66,7 @@ namespace Basler.Pylon
             CameraInfo info = (CameraInfo)CameraFinder.Enumerate().Find(c => c[CameraInfoKey.SerialNumber] == serialNumber);
             if (info == null)
                 throw new ArgumentException("No camera with serial number " + serialNumber + " found.");
+            this.serialNumber = serialNumber;
             sfnc = info.Sfnc;
             Add(PLCamera.Width, 16, info.Width, 1, info.Width);
             Add(PLCamera.Height, 16, info.Height, 1, info.Height);
@@ -112,6 +116,8 @@ namespace Basler.Pylon
 
         public void Open()
         {
+            if (!IsOpen && !openSerialNumbers.Add(serialNumber))
+                throw new InvalidOperationException("The camera " + serialNumber + " is already open.");
             IsOpen = true;
             if (CameraOpened != null)
                 CameraOpened(this, EventArgs.Empty);
@@ -119,6 +125,8 @@ namespace Basler.Pylon
 
         public void Close()
         {
+            if (IsOpen)
+                openSerialNumbers.Remove(serialNumber);
             IsOpen = false;
         }
     }
