@@ -371,19 +371,24 @@ namespace BaslerGrab
             // The time covers grabbing, conversion and redraw of up to ten frames. For example,
             // 2.00 s gives "2.00, 5.00 fps".
             DateTime tmst = DateTime.Now;
-            for (int i = 0; i < 10; i++)
+            int i;
+            for (i = 0; i < 10; i++)
             {
                 // Each grab waits up to 3000 ms, and the loop stops at the first failed frame.
                 byte[] img = GetImage(3000);
                 if (img == null)
                     break;
+                Image shown = this.pictureBox1.Image;
                 this.pictureBox1.Image = CopyByteArrayToBMP(img, imgsz.Width, imgsz.Height, PixelFormat.Format24bppRgb);
+                // The bitmap shown before is released at once instead of piling up.
+                if (shown != null)
+                    shown.Dispose();
                 // Refresh forces a synchronous repaint so each frame shows while the loop still
                 // holds the UI thread.
                 this.pictureBox1.Refresh();
             }
             TimeSpan dur = DateTime.Now - tmst;
-            System.Windows.Forms.MessageBox.Show((dur.TotalMilliseconds / 1000).ToString("0.00") + ", " + (10 / (dur.TotalMilliseconds / 1000)).ToString("0.00") + " fps");
+            System.Windows.Forms.MessageBox.Show((dur.TotalMilliseconds / 1000).ToString("0.00") + ", " + (i / (dur.TotalMilliseconds / 1000)).ToString("0.00") + " fps");
         }
 
         private void BtnClose_Click(object sender, EventArgs e)

@@ -90,6 +90,8 @@ namespace BaslerGrab.Tests
             Assert.Equal(new Size(1280, 1024), shown.Size);
             Assert.Equal(Color.FromArgb(255, 0, 225).ToArgb(), ((Bitmap)shown).GetPixel(1279, 0).ToArgb());
             Assert.Matches(@"^\d+\.\d\d, \d+\.\d\d fps$", Assert.Single(messages));
+            Click("btnAcquire");
+            Assert.Throws<ArgumentException>(() => shown.Width);
         }
 
         [Fact]
