@@ -43,7 +43,6 @@ namespace BaslerGrab.Tests
         public void Dispose()
         {
             timer.Dispose();
-            grab.Terminate();
             grab.Dispose();
         }
 
