@@ -69,7 +69,7 @@ namespace BaslerGrab
                 // multiple-of-four width, a 24-bit row of w*3 bytes is already 4-byte aligned, so
                 // the bitmap stride equals w*3. CopyByteArrayToBMP relies on that when it copies
                 // the buffer as one block.
-                int crop = (int)(imgsz.Width % 4);
+                int crop = imgsz.Width % 4;
                 if (crop != 0)
                 {
                     int newsz = imgsz.Width - crop;
@@ -77,7 +77,7 @@ namespace BaslerGrab
                     imgsz.Width = newsz;
                 }
                 // The height is trimmed the same way, e.g. 1026 becomes 1024.
-                crop = (int)(imgsz.Height % 4);
+                crop = imgsz.Height % 4;
                 if (crop != 0)
                 {
                     int newsz = imgsz.Height - crop;
