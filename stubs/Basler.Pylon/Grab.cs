@@ -28,7 +28,8 @@ namespace Basler.Pylon
 
     class GrabResult : IGrabResult, IImage
     {
-        public bool GrabSucceeded { get; set; }
+        // An emulated grab either succeeds or, on a timeout, gives no result.
+        public bool GrabSucceeded { get { return true; } }
         public object PixelData { get; set; }
         public PixelType PixelTypeValue { get { return PixelType.RGB8packed; } }
         public int Width { get; set; }
@@ -85,7 +86,7 @@ namespace Basler.Pylon
                 }
             }
             frame++;
-            return new GrabResult { GrabSucceeded = true, PixelData = pixels, Width = width, Height = height };
+            return new GrabResult { PixelData = pixels, Width = width, Height = height };
         }
 
         /// <summary>Stops grabbing; GrabOne grabs no more than its one frame, so nothing is left running.</summary>
